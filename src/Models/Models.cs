@@ -93,12 +93,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Models
             int i = 1;
             foreach (var item in model)
             {
-                if (i == 10)
-                {
-                    i++;
-                    continue;
-                }
-
                 Dictionary<string, string> d = new Dictionary<string, string>();
                 foreach (PropertyInfo prop in props)
                 {

@@ -1,0 +1,35 @@
+/*
+ * The plug-in class that the shop host loads for the descriptor Payments.QuickPayV10: the payment
+ * method's checkout view component, its settings page, and its install, which saves the default
+ * settings and the resource text that the per-method checkout options are described with.
+ */
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Nop.Plugin.Payments.QuickPayV10.Components;
+using Nop.Services.Configuration;
+using Nop.Services.Localization;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+
+namespace Nop.Plugin.Payments.QuickPayV10
+{
+    public class QuickPayV10PaymentProcessor(ISettingService settingService, ILocalizationService localizationService)
+        : BasePlugin, IPaymentMethod
+    {
+        public Type GetPublicViewComponent() => typeof(PaymentQuickPayV10ViewComponent);
+
+        public override string GetConfigurationPageUrl() => "/Plugins/PaymentQuickPayV10/Configure";
+
+        public override async Task InstallAsync()
+        {
+            await settingService.SaveSettingAsync(new QuickPayV10PaymentSettings());
+            await localizationService.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+            {
+                // {0} is the payment method's friendly name.
+                ["Plugins.Payments.QuickPay.PaymentMethod.Description"] = "Pay with {0} in the payment window"
+            });
+            await base.InstallAsync();
+        }
+    }
+}

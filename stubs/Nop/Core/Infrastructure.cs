@@ -1,0 +1,35 @@
+/*
+ * Stands in for the shop host's Nop.Core infrastructure, which no registry serves: how a plug-in
+ * registers its services, and the async filter the host's libraries add to every sequence.
+ */
+using Autofac;
+using Nop.Core.Configuration;
+
+namespace Nop.Core.Infrastructure
+{
+    public interface ITypeFinder
+    {
+        IEnumerable<Type> FindClassesOfType<T>();
+    }
+}
+
+namespace Nop.Core.Infrastructure.DependencyManagement
+{
+    public interface IDependencyRegistrar
+    {
+        void Register(ContainerBuilder builder, ITypeFinder typeFinder, NopConfig config);
+
+        int Order { get; }
+    }
+}
+
+namespace System.Linq
+{
+    public static class AsyncIEnumerableExtensions
+    {
+        public static IAsyncEnumerable<T> WhereAwait<T>(this IEnumerable<T> source, Func<T, ValueTask<bool>> predicate)
+        {
+            return source.ToAsyncEnumerable().Where((item, _) => predicate(item));
+        }
+    }
+}
