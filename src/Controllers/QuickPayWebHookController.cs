@@ -88,14 +88,15 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
             if (QuickPayDefaults.RequiredHeaders.Any(header => !Request.Headers.ContainsKey(header)))
                 return (null, null, BadRequest("A required callback header is missing"));
 
-            using var body = new MemoryStream();
-            await Request.Body.CopyToAsync(body);
+            using var stream = new MemoryStream();
+            await Request.Body.CopyToAsync(stream);
+            var body = stream.ToArray();
             var key = Encoding.UTF8.GetBytes(quickPayPaymentSettings.PrivateKey ?? string.Empty);
-            var checksum = Convert.ToHexStringLower(HMACSHA256.HashData(key, body.ToArray()));
+            var checksum = Convert.ToHexStringLower(HMACSHA256.HashData(key, body));
             if (checksum != Request.Headers[QuickPayDefaults.ChecksumHeader])
                 return (null, null, BadRequest("The callback checksum is wrong"));
 
-            var json = Encoding.UTF8.GetString(body.ToArray());
+            var json = Encoding.UTF8.GetString(body);
             IQpPaymentResource resource = Request.Headers[QuickPayDefaults.ResourceTypeHeader] == "Subscription"
                 ? JsonConvert.DeserializeObject<QPSubscription>(json)
                 : JsonConvert.DeserializeObject<QPPayment>(json);
