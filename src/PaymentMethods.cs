@@ -1,6 +1,5 @@
 /*
- * Names the payment service's payment methods that a shop can offer; each '-' of the service's name
- * is written '_' here, and QpPaymentPluginManager maps it back.
+ * The payment service's methods, each '-' written '_'.
  */
 namespace Nop.Plugin.Payments.QuickPayV10
 {

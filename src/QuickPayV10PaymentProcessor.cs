@@ -1,11 +1,6 @@
 /*
- * The plug-in class that the shop host loads for the descriptor Payments.QuickPayV10: the payment
- * method's checkout view component, its settings page, and its install, which saves the default
- * settings and the resource text that the per-method checkout options are described with.
+ * The plug-in class that the shop host loads.
  */
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using Nop.Plugin.Payments.QuickPayV10.Components;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;

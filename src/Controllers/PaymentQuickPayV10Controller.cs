@@ -1,8 +1,6 @@
 /*
- * The plug-in's settings page: GET shows QuickPayV10PaymentSettings in a form, POST saves them and
- * shows the form again with the saved values.
+ * The plug-in's settings page.
  */
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Configuration;
 

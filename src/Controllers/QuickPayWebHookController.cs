@@ -1,16 +1,8 @@
 /*
- * Takes the payment service's callbacks and the customer's return from the payment window. Every
- * callback must carry the required headers and a checksum, the HMAC-SHA256 of the raw body keyed
- * with the account's private key; its body, a payment or a subscription, is then verified by the
- * handler for its acquirer. Authorize and capture callbacks note the result on the order and mark
- * it authorized or paid; the test callback only answers the result.
+ * Takes the payment service's signed callbacks and the customer's cancel from the payment window.
  */
-using System;
-using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Nop.Core.Domain.Orders;
@@ -36,9 +28,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
         public async Task<IActionResult> CancelOrder(int orderId)
         {
             var order = await orderService.GetOrderByIdAsync(orderId);
-            if (order is null)
-                return NotFound();
-
             if (orderProcessingService.CanCancelOrder(order))
                 await orderProcessingService.CancelOrderAsync(order, false);
             await AddOrderNoteAsync(order, "QuickPayV10: the customer cancelled the payment");
@@ -57,7 +46,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
             if (error is not null)
                 return error;
 
-            // The order reference is the order id, padded, with any postfix after a '-'.
+            // The order reference is the padded order id, then any '-' postfix.
             int.TryParse(resource.Order_Id?.Split('-')[0], out var orderId);
             var order = await orderService.GetOrderByIdAsync(orderId);
             if (order is null)
@@ -70,13 +59,11 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
             if (result.TransActionState && !capture && orderProcessingService.CanMarkOrderAsAuthorized(order))
             {
                 order.AuthorizationTransactionId = resource.Id.ToString();
-                await orderService.UpdateOrderAsync(order);
                 await orderProcessingService.MarkAsAuthorizedAsync(order);
             }
             else if (result.TransActionState && capture && orderProcessingService.CanMarkOrderAsPaid(order))
             {
                 order.CaptureTransactionId = resource.Id.ToString();
-                await orderService.UpdateOrderAsync(order);
                 await orderProcessingService.MarkOrderAsPaidAsync(order);
             }
 
@@ -91,8 +78,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
             using var stream = new MemoryStream();
             await Request.Body.CopyToAsync(stream);
             var body = stream.ToArray();
-            var key = Encoding.UTF8.GetBytes(quickPayPaymentSettings.PrivateKey ?? string.Empty);
-            var checksum = Convert.ToHexStringLower(HMACSHA256.HashData(key, body));
+            var checksum = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(quickPayPaymentSettings.PrivateKey ?? string.Empty), body));
             if (checksum != Request.Headers[QuickPayDefaults.ChecksumHeader])
                 return (null, null, BadRequest("The callback checksum is wrong"));
 
@@ -115,7 +101,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Controllers
             {
                 OrderId = order.Id,
                 Note = note,
-                DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
         }

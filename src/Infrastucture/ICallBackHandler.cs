@@ -1,6 +1,5 @@
 /*
- * Verifies the body of a payment service callback, a payment or a subscription, into a
- * QPVerifyResult. QuickPayHelper.CallBackHandlerFactory picks the handler for the acquirer.
+ * Verifies a callback body into a QPVerifyResult.
  */
 using Nop.Plugin.Payments.QuickPayV10.Models;
 

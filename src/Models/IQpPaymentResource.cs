@@ -1,6 +1,5 @@
 /*
- * What a payment and a subscription callback body have in common: the resource's id, the order
- * reference and the acquirer.
+ * What payment and subscription callback bodies share.
  */
 namespace Nop.Plugin.Payments.QuickPayV10.Models
 {

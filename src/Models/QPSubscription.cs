@@ -1,6 +1,5 @@
 /*
- * The subscription resource as the payment service sends it in a callback; its nested objects reuse
- * the payment's model classes.
+ * The subscription in a callback body.
  */
 namespace Nop.Plugin.Payments.QuickPayV10.Models
 {

@@ -1,7 +1,5 @@
 /*
- * What a callback handler makes of a callback: whether the transaction went through or is pending,
- * whether the service accepted it, a readable status and fraud remark, the acquirer, whether the
- * service captures by itself, and the newest operation.
+ * What a callback handler makes of a callback.
  */
 namespace Nop.Plugin.Payments.QuickPayV10.Models
 {

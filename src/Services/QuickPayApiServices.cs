@@ -1,6 +1,5 @@
 /*
- * The plug-in's service for calls to the payment service's API, which DependencyRegistrar
- * registers; no code calls a member of it yet.
+ * The plug-in's service for the payment service's API.
  */
 namespace Nop.Plugin.Payments.QuickPayV10.Services
 {

@@ -1,8 +1,5 @@
 /*
- * Stands in for the shop host's own pages, which no registry serves: the few checkout, order and
- * admin pages that the payment plug-in's jobs go through, each doing what the real page does with
- * the plug-in: placing an order, listing and showing payment methods, publishing shipment and
- * message-token events to the registered consumers, and saving a method's restricted countries.
+ * Stands in for the shop host's own pages that the plug-in's jobs go through.
  */
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Messages;
@@ -36,19 +33,14 @@ public class ShopController(IOrderService orderService, IPaymentPluginManager pa
     [HttpGet("checkout/paymentmethods")]
     public async Task<IActionResult> PaymentMethods(int countryId)
     {
-        var paymentMethods = new List<object>();
-        foreach (var method in await paymentPluginManager.LoadActivePluginsAsync(countryId: countryId))
+        var methods = await paymentPluginManager.LoadActivePluginsAsync(countryId: countryId);
+        return Json(await Task.WhenAll(methods.Select(async method => new
         {
-            var descriptor = method.PluginDescriptor;
-            paymentMethods.Add(new
-            {
-                descriptor.SystemName,
-                descriptor.FriendlyName,
-                descriptor.Description,
-                LogoUrl = await paymentPluginManager.GetPluginLogoUrlAsync(method)
-            });
-        }
-        return Json(paymentMethods);
+            method.PluginDescriptor.SystemName,
+            method.PluginDescriptor.FriendlyName,
+            method.PluginDescriptor.Description,
+            LogoUrl = await paymentPluginManager.GetPluginLogoUrlAsync(method)
+        })));
     }
 
     [HttpGet("checkout/paymentinfo")]
@@ -64,8 +56,6 @@ public class ShopController(IOrderService orderService, IPaymentPluginManager pa
     public async Task<IActionResult> OrderDetails(int orderId)
     {
         var order = await orderService.GetOrderByIdAsync(orderId);
-        if (order is null)
-            return NotFound();
         var notes = await orderService.GetOrderNotesByOrderIdAsync(orderId);
         return Json(new
         {
@@ -87,8 +77,6 @@ public class ShopController(IOrderService orderService, IPaymentPluginManager pa
     public async Task<IActionResult> MessageTokens(int orderId)
     {
         var order = await orderService.GetOrderByIdAsync(orderId);
-        if (order is null)
-            return NotFound();
         var tokens = new List<Token>();
         await PublishAsync(new EntityTokensAddedEvent<Order>(order, tokens));
         var additionalTokens = new AdditionalTokensAddedEvent();
@@ -100,21 +88,17 @@ public class ShopController(IOrderService orderService, IPaymentPluginManager pa
     public async Task<IActionResult> SaveRestrictions(string paymentMethod, string countryIds)
     {
         var settingKey = string.Format(NopPaymentDefaults.RestrictedCountriesSettingName, paymentMethod);
-        await settingService.SetSettingAsync(settingKey, (countryIds ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList());
+        await settingService.SetSettingAsync(settingKey, countryIds.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList());
         return Ok();
     }
 
     private async Task<IActionResult> PublishShipmentEventAsync<TEvent>(int orderId, Func<Shipment, TEvent> createEvent)
     {
-        if (await orderService.GetOrderByIdAsync(orderId) is null)
-            return NotFound();
         await PublishAsync(createEvent(new Shipment { OrderId = orderId }));
         return Ok();
     }
 
-    /// <summary>
-    /// The host's event publisher: hands the event to each registered consumer of its type.
-    /// </summary>
+    // The host's event publisher.
     private async Task PublishAsync<TEvent>(TEvent eventMessage)
     {
         foreach (var consumer in HttpContext.RequestServices.GetServices<IConsumer<TEvent>>())

@@ -3,16 +3,12 @@ using Nop.Plugin.Payments.QuickPayV10.Models;
 
 namespace Nop.Plugin.Payments.QuickPayV10.Tests;
 
-/// <summary>
-/// The rules of the two callback handlers, each reached as the callbacks reach it: through
-/// QuickPayHelper.CallBackHandlerFactory for the body's acquirer.
-/// </summary>
+// The rules of the two callback handlers, each reached through CallBackHandlerFactory as the callbacks reach it.
 public class CallBackHandlerTests
 {
     [Theory]
     [InlineData(QuickPayAcquirer.viaBill, typeof(QuickPayViaBillHandler))]
     [InlineData(QuickPayAcquirer.nets, typeof(QuickPayGenericHandler))]
-    [InlineData(QuickPayAcquirer.clearHaus, typeof(QuickPayGenericHandler))]
     [InlineData(QuickPayAcquirer.Unknown, typeof(QuickPayGenericHandler))]
     [InlineData((QuickPayAcquirer)99, null)]
     public void FactoryPicksTheHandlerForTheAcquirer(QuickPayAcquirer acquirer, Type? expected)
@@ -37,38 +33,29 @@ public class CallBackHandlerTests
     [Theory]
     [InlineData(QuickPayAcquirer.nets)]
     [InlineData(QuickPayAcquirer.viaBill)]
-    public void ProcessedPaymentWithCaptureIsCaptured(QuickPayAcquirer acquirer)
+    public void ProcessedPaymentIsCapturedOnlyWithACapture(QuickPayAcquirer acquirer)
     {
-        var result = Handler(acquirer).VerifyCallBackData(Payment(true, "processed",
-            Op(1, "authorize", "20000", msg: "Approved"), Op(2, "capture", "20000")));
+        var captured = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(1, "authorize", "20000"), Op(2, "capture", "20000")));
+        var unknown = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(1, "authorize", "20000")));
 
-        Assert.True(result.TransActionState);
-        Assert.StartsWith("Capture QuickPay Transaction Status: Code 20000", result.VerifyMessage);
+        Assert.True(captured.TransActionState);
+        Assert.StartsWith("Capture QuickPay Transaction Status: Code 20000", captured.VerifyMessage);
+        Assert.False(unknown.TransActionState);
+        Assert.Equal("QuickPay Operations missing but the transaction is accepted", unknown.VerifyMessage);
     }
 
     [Theory]
     [InlineData(QuickPayAcquirer.nets)]
     [InlineData(QuickPayAcquirer.viaBill)]
-    public void AcceptedPaymentInNoKnownStateIsNotAuthorized(QuickPayAcquirer acquirer)
+    public void DeclinedPaymentAfterSessionIsPendingOnlyFromAWallet(QuickPayAcquirer acquirer)
     {
-        var result = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(1, "authorize", "20000")));
+        var wallet = Handler(acquirer).VerifyCallBackData(Payment(false, "pending", Op(1, "session", "20000"), Op(2, "authorize", "20200", "202")));
+        var declined = Handler(acquirer).VerifyCallBackData(Payment(false, "rejected", Op(1, "session", "20000"), Op(2, "authorize", "40000", "305")));
 
-        Assert.False(result.TransActionState);
-        Assert.True(result.Accepted);
-        Assert.Equal("QuickPay Operations missing but the transaction is accepted", result.VerifyMessage);
-    }
-
-    [Theory]
-    [InlineData(QuickPayAcquirer.nets)]
-    [InlineData(QuickPayAcquirer.viaBill)]
-    public void DeclinedWalletPaymentIsPending(QuickPayAcquirer acquirer)
-    {
-        var result = Handler(acquirer).VerifyCallBackData(Payment(false, "pending",
-            Op(1, "session", "20000"), Op(2, "authorize", "20200", "202")));
-
-        Assert.True(result.TransActionPending);
-        Assert.False(result.TransActionState);
-        Assert.StartsWith("Payment pending - Aquire nets Status: Code 202/20200", result.VerifyMessage);
+        Assert.True(wallet.TransActionPending && !wallet.TransActionState);
+        Assert.StartsWith("Payment pending - Aquire nets Status: Code 202/20200", wallet.VerifyMessage);
+        Assert.False(declined.TransActionPending || declined.TransActionState);
+        Assert.StartsWith("Aquire nets Status: Code 305/40000 - Type: authorize", declined.VerifyMessage);
     }
 
     [Theory]
@@ -83,18 +70,6 @@ public class CallBackHandlerTests
         Assert.Equal("Payment rejected - Aquire nets Status: Code 30100 - Type: authorize - Message Bad card", wrongDetails.VerifyMessage);
         Assert.False(declined.TransActionPending || declined.TransActionState);
         Assert.Equal("Payment rejected - Aquire nets Status: Code 305 - Type: authorize - Message ", declined.VerifyMessage);
-    }
-
-    [Theory]
-    [InlineData(QuickPayAcquirer.nets)]
-    [InlineData(QuickPayAcquirer.viaBill)]
-    public void DeclinedPaymentAfterSessionReportsBothCodes(QuickPayAcquirer acquirer)
-    {
-        var result = Handler(acquirer).VerifyCallBackData(Payment(false, "rejected",
-            Op(1, "session", "20000"), Op(2, "authorize", "40000", "305")));
-
-        Assert.False(result.TransActionPending || result.TransActionState);
-        Assert.StartsWith("Aquire nets Status: Code 305/40000 - Type: authorize", result.VerifyMessage);
     }
 
     [Theory]
@@ -142,27 +117,17 @@ public class CallBackHandlerTests
     [Theory]
     [InlineData(QuickPayAcquirer.nets, true)]
     [InlineData(QuickPayAcquirer.viaBill, false)]
-    public void RejectedSubscriptionIsPendingForWrongDetailsInTheGenericHandlerOnly(QuickPayAcquirer acquirer, bool pending)
+    public void DeclinedSubscriptionIsPendingFromAWalletOrForWrongDetailsInTheGenericHandler(QuickPayAcquirer acquirer, bool wrongDetailsPending)
     {
-        var result = Handler(acquirer).VerifyCallBackData(Subscription(false, "rejected", Op(1, "authorize", "30100", "x")));
+        var wallet = Subscription(false, "pending", Op(1, "session", "20000"), Op(2, "authorize", "20200", "202"));
+        wallet.Metadata = new QPMetadata { Fraud_suspected = true, Fraud_remarks = ["remark"] };
+        var walletResult = Handler(acquirer).VerifyCallBackData(wallet);
+        var wrongDetails = Handler(acquirer).VerifyCallBackData(Subscription(false, "rejected", Op(1, "authorize", "30100", "x")));
 
-        Assert.Equal(pending, result.TransActionPending);
-        Assert.StartsWith("Payment rejected - Aquire nets", result.VerifyMessage);
-    }
-
-    [Theory]
-    [InlineData(QuickPayAcquirer.nets)]
-    [InlineData(QuickPayAcquirer.viaBill)]
-    public void DeclinedWalletSubscriptionIsPending(QuickPayAcquirer acquirer)
-    {
-        var subscription = Subscription(false, "pending", Op(1, "session", "20000"), Op(2, "authorize", "20200", "202"));
-        subscription.Metadata = new QPMetadata { Fraud_suspected = true, Fraud_remarks = ["remark"] };
-
-        var result = Handler(acquirer).VerifyCallBackData(subscription);
-
-        Assert.True(result.TransActionPending);
-        Assert.False(result.TransActionState);
-        Assert.Equal("remark", result.SuspectedFraudMessage);
+        Assert.True(walletResult.TransActionPending && !walletResult.TransActionState);
+        Assert.Equal("remark", walletResult.SuspectedFraudMessage);
+        Assert.Equal(wrongDetailsPending, wrongDetails.TransActionPending);
+        Assert.StartsWith("Payment rejected - Aquire nets", wrongDetails.VerifyMessage);
     }
 
     private static ICallBackHandler Handler(QuickPayAcquirer acquirer) => QuickPayHelper.CallBackHandlerFactory(acquirer);

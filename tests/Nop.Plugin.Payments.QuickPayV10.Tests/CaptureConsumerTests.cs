@@ -6,10 +6,7 @@ using PrireNix.Services.Orders;
 
 namespace Nop.Plugin.Payments.QuickPayV10.Tests;
 
-/// <summary>
-/// The error path of capture on shipped and on ready for pickup, which the host's order processing
-/// service never takes: the delayed service is chosen among several and its errors are noted.
-/// </summary>
+// The error path of the capture consumers, which the host's order processing service never takes.
 public class CaptureConsumerTests
 {
     [Theory]

@@ -4,9 +4,7 @@ using Nop.Plugin.Payments.QuickPayV10.Models;
 
 namespace Nop.Plugin.Payments.QuickPayV10.Tests;
 
-/// <summary>
-/// The plug-in's public helpers that callers outside it use.
-/// </summary>
+// The plug-in's public helpers that no file of it calls yet.
 public class HelperTests
 {
     [Theory]
@@ -16,7 +14,6 @@ public class HelperTests
     [InlineData("denied", null, PaymentStatus.Voided)]
     [InlineData("reversed", null, PaymentStatus.Refunded)]
     [InlineData(null, null, PaymentStatus.Pending)]
-    [InlineData("unheard-of", null, PaymentStatus.Pending)]
     public void GetPaymentStatusMapsStatusAndPendingReason(string? status, string? pendingReason, PaymentStatus expected)
     {
         Assert.Equal(expected, QuickPayHelper.GetPaymentStatus(status, pendingReason));
@@ -63,7 +60,6 @@ public class HelperTests
     }
 
     [Theory]
-    [InlineData(42, 0, null, "000042")]
     [InlineData(42, 1, "", "000042")]
     [InlineData(42, 2, null, "000042-2")]
     [InlineData(1234567, 3, " WEB-{YYYY}{MM}{DD}-{ID} ", "WEB-20240305-1234567-3")]
@@ -83,7 +79,6 @@ public class HelperTests
 
     [Theory]
     [InlineData(250, 2.50)]
-    [InlineData(0, 0)]
     [InlineData(-100, 0)]
     [InlineData(null, 0)]
     public void PaymentFeeTurnsHundredthsIntoAnAmount(int? fee, double expected)

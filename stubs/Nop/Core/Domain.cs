@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's Nop.Core library, which no registry serves: the entities, settings
- * and events that the plug-in and the stand-in host use, with only the members they call.
+ * Stands in for the shop host's Nop.Core entities, settings and events.
  */
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Payments;

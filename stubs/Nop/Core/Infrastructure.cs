@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's Nop.Core infrastructure, which no registry serves: how a plug-in
- * registers its services, and the async filter the host's libraries add to every sequence.
+ * Stands in for the shop host's Nop.Core infrastructure.
  */
 using Autofac;
 using Nop.Core.Configuration;

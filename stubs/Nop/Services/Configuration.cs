@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's setting service, which no registry serves. Settings live in memory
- * as JSON text by key; an ISettings class is stored one key per property, "<class>.<property>".
+ * Stands in for the shop host's setting service: settings in memory, one key per property.
  */
 using System.Collections.Concurrent;
 using System.Reflection;

@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's customer service, which no registry serves. The payment plug-in
- * manager takes it; the plug-in calls none of its members.
+ * Stands in for the shop host's customer service.
  */
 namespace Nop.Services.Customers
 {

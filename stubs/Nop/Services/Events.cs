@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's event and message-token types, which no registry serves. The host
- * hands each published event to every registered IConsumer of its type.
+ * Stands in for the shop host's event and message-token types.
  */
 using Nop.Core.Domain.Messages;
 

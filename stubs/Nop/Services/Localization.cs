@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's localization service, which no registry serves: resource texts in
- * memory by name; an enum value's text is the resource "Enums.<type>.<value>", else its name.
+ * Stands in for the shop host's localization service: resource texts in memory.
  */
 using System.Collections.Concurrent;
 

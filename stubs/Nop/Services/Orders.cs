@@ -1,7 +1,5 @@
 /*
- * Stands in for the shop host's order services, which no registry serves. Orders and their notes
- * live in memory; the processing service changes payment and order status by the rules that its
- * Can* members state.
+ * Stands in for the shop host's order services: orders in memory, status changed by the Can* rules.
  */
 using System.Collections.Concurrent;
 using Nop.Core.Domain.Orders;
@@ -106,9 +104,6 @@ namespace Nop.Services.Orders
 
         public virtual async Task<IList<string>> CaptureAsync(Order order)
         {
-            if (!await CanCaptureAsync(order))
-                return ["Cannot do capture for order."];
-
             await MarkOrderAsPaidAsync(order);
             return [];
         }

@@ -1,7 +1,5 @@
 /*
- * Stands in for the shop host's payment plug-in manager, which no registry serves. It loads the
- * payment plug-ins whose system names PaymentSettings lists as active, keeps each one's restricted
- * countries in a setting, and points at the logo.jpg in the plug-in's own folder under /Plugins/.
+ * Stands in for the shop host's payment plug-in manager.
  */
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Payments;
@@ -30,8 +28,6 @@ namespace Nop.Services.Payments
         Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0);
 
         bool IsPluginActive(IPaymentMethod paymentMethod);
-
-        Task<IList<int>> GetRestrictedCountryIdsAsync(IPaymentMethod paymentMethod);
 
         Task<string> GetPluginLogoUrlAsync(IPaymentMethod paymentMethod);
     }

@@ -1,7 +1,5 @@
 /*
- * Stands in for the shop host's plug-in services, which no registry serves. The host reads each
- * Plugins/<folder>/plugin.json into a PluginDescriptor; Instance creates the plug-in class that the
- * descriptor names through the host's services and hands it that descriptor.
+ * Stands in for the shop host's plug-in services.
  */
 using System.Reflection;
 using System.Text.Json.Serialization;
@@ -36,9 +34,6 @@ namespace Nop.Services.Plugins
 
     public class PluginDescriptor
     {
-        /// <summary>
-        /// The host's services, which Instance creates plug-in classes through.
-        /// </summary>
         public static IServiceProvider ServiceProvider { get; set; }
 
         [JsonPropertyName("FileName")]

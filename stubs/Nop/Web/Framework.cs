@@ -1,6 +1,5 @@
 /*
- * Stands in for the shop host's Nop.Web.Framework, which no registry serves: the base of the
- * plug-ins' view components, and the routes a plug-in registers at start.
+ * Stands in for the shop host's Nop.Web.Framework.
  */
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
