@@ -73,17 +73,17 @@ public class QuickPayGenericHandler : CallBackHandlerBase, ICallBackHandler
                     (model.State == "new" | model.State == "initial") ||
                     // https://docs.quickpay.net/payments/getting-started/payment-cycle/
                     // Wallets and mobe payments
-                    (model.State == "pending" && model.Link?.Auto_capture.Value == true))
+                    (model.State == "pending" && model.Link?.Auto_capture == true))
                 {
                     // Because && binds tighter than ||, this block runs in one of two cases.
                     // Either the latest authorize has code 20000 and the state is new or initial,
                     // or the state is pending and the link's Auto_capture is true.
-                    successful = $"Authorize QuickPay Transaction Status: Code {authorizeOP.qp_status_code} - Description {authorizeOP.qp_status_msg}";
+                    successful = $"Authorize QuickPay Transaction Status: Code {authorizeOP?.qp_status_code} - Description {authorizeOP?.qp_status_msg}";
                     transactionState = true;
                 }
                 // Capture Payment
                 else if (captureOp != null &&
-                    authorizeOP.qp_status_code == "20000" && !authorizeOP.Pending && model.State == "processed")
+                    authorizeOP?.qp_status_code == "20000" && !authorizeOP.Pending && model.State == "processed")
                 {
                     // Reached only when the state is processed, a capture operation exists, and
                     // the latest authorize has code 20000 and is not pending. The message shows
@@ -171,8 +171,8 @@ public class QuickPayGenericHandler : CallBackHandlerBase, ICallBackHandler
                 Accepted = model.Accepted,
                 VerifyMessage = successful,
                 SuspectedFraudMessage = fraudMessage,
-                QuickPayWillAutoCapture = model.Link.Auto_capture == true,
-                Acquirer = QuickPayHelper.ToEnum<QuickPayAcquirer>(acquirer.ToLower()),
+                QuickPayWillAutoCapture = model.Link?.Auto_capture == true,
+                Acquirer = QuickPayHelper.ToEnum<QuickPayAcquirer>(acquirer?.ToLower()),
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
         }
@@ -223,17 +223,17 @@ public class QuickPayGenericHandler : CallBackHandlerBase, ICallBackHandler
                     (model.State == "new" | model.State == "initial" | model.State == "active") ||
                     // https://docs.quickpay.net/payments/getting-started/payment-cycle/
                     // Wallets and mobe payments
-                    (model.State == "pending" && model.Link?.Auto_capture.Value == true)
+                    (model.State == "pending" && model.Link?.Auto_capture == true)
                     )
                 {
                     // State active joins new and initial here, so an active subscription whose
                     // latest authorize has code 20000 is marked authorized.
-                    successful = $"Authorize QuickPay Transaction Status: Code {authorizeOP.qp_status_code} - Description {authorizeOP.qp_status_msg}";
+                    successful = $"Authorize QuickPay Transaction Status: Code {authorizeOP?.qp_status_code} - Description {authorizeOP?.qp_status_msg}";
                     transactionState = true;
                 }
                 // Capture Payment
                 else if (captureOp != null &&
-                    authorizeOP.qp_status_code == "20000" && !authorizeOP.Pending && model.State == "processed")
+                    authorizeOP?.qp_status_code == "20000" && !authorizeOP.Pending && model.State == "processed")
                 {
                     successful = $"Capture QuickPay Transaction Status: Code {authorizeOP.qp_status_code} - Description {authorizeOP.qp_status_msg}";
                     transactionState = true;
@@ -319,8 +319,8 @@ public class QuickPayGenericHandler : CallBackHandlerBase, ICallBackHandler
                 Accepted = model.Accepted,
                 VerifyMessage = successful,
                 SuspectedFraudMessage = fraudMessage,
-                QuickPayWillAutoCapture = model.Link.Auto_capture == true,
-                Acquirer = QuickPayHelper.ToEnum<QuickPayAcquirer>(acquirer.ToLower()),
+                QuickPayWillAutoCapture = model.Link?.Auto_capture == true,
+                Acquirer = QuickPayHelper.ToEnum<QuickPayAcquirer>(acquirer?.ToLower()),
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
         }

@@ -56,12 +56,12 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                     // State is "new" or "initial", or State is "pending" and the link asks for
                     // auto capture. The message reads the authorize operation in both cases.
                     if ((qpPaymentOpAuthorize != null && qpPaymentOpAuthorize.qp_status_code == "20000" && (model.State == "new" || model.State == "initial"))
-                    || (model.State == "pending" && model.Link?.Auto_capture.Value == true))
+                    || (model.State == "pending" && model.Link?.Auto_capture == true))
                     {
-                        resultMessage = $"Authorize QuickPay Transaction Status: Code {qpPaymentOpAuthorize.qp_status_code} - Description {qpPaymentOpAuthorize.qp_status_msg}";
+                        resultMessage = $"Authorize QuickPay Transaction Status: Code {qpPaymentOpAuthorize?.qp_status_code} - Description {qpPaymentOpAuthorize?.qp_status_msg}";
                         isTransActionSucces = true;
                     }
-                    else if (qpPaymentOpCapture != null && qpPaymentOpAuthorize.qp_status_code == "20000" && qpPaymentOpAuthorize.Pending == false && model.State == "processed")
+                    else if (qpPaymentOpCapture != null && qpPaymentOpAuthorize?.qp_status_code == "20000" && qpPaymentOpAuthorize.Pending == false && model.State == "processed")
                     {
                         resultMessage = $"Capture QuickPay Transaction Status: Code {qpPaymentOpAuthorize.qp_status_code} - Description {qpPaymentOpAuthorize.qp_status_msg}";
                         isTransActionSucces = true;
@@ -158,8 +158,8 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                 Accepted = model.Accepted,
                 VerifyMessage = resultMessage,
                 SuspectedFraudMessage = suspectedFraudMessage,
-                Acquirer = acquirer.ToLower().ToEnum<QuickPayAcquirer>(),
-                QuickPayWillAutoCapture = model.Link.Auto_capture ?? false,
+                Acquirer = (acquirer?.ToLower()).ToEnum<QuickPayAcquirer>(),
+                QuickPayWillAutoCapture = model.Link?.Auto_capture ?? false,
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
             
@@ -264,8 +264,8 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                 Accepted = model.Accepted,
                 VerifyMessage = resultMessage,
                 SuspectedFraudMessage = suspectedFraudMessage,
-                Acquirer = acquirer.ToLower().ToEnum<QuickPayAcquirer>(),
-                QuickPayWillAutoCapture = model.Link.Auto_capture ?? false,
+                Acquirer = (acquirer?.ToLower()).ToEnum<QuickPayAcquirer>(),
+                QuickPayWillAutoCapture = model.Link?.Auto_capture ?? false,
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
 	        return qpVerify;

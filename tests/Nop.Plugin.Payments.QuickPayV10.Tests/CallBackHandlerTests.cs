@@ -37,11 +37,13 @@ public class CallBackHandlerTests
     {
         var captured = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(1, "authorize", "20000"), Op(2, "capture", "20000")));
         var unknown = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(1, "authorize", "20000")));
+        var withoutAuthorize = Handler(acquirer).VerifyCallBackData(Payment(true, "processed", Op(2, "capture", "20000")));
 
         Assert.True(captured.TransActionState);
         Assert.StartsWith("Capture QuickPay Transaction Status: Code 20000", captured.VerifyMessage);
         Assert.False(unknown.TransActionState);
         Assert.Equal("QuickPay Operations missing but the transaction is accepted", unknown.VerifyMessage);
+        Assert.Equal(unknown.VerifyMessage, withoutAuthorize.VerifyMessage);
     }
 
     [Theory]
@@ -96,6 +98,38 @@ public class CallBackHandlerTests
         payment.Operations[0].Acquirer = "ClearHaus";
 
         Assert.Equal(QuickPayAcquirer.clearHaus, Handler(acquirer).VerifyCallBackData(payment).Acquirer);
+    }
+
+    [Theory]
+    [InlineData(QuickPayAcquirer.nets)]
+    [InlineData(QuickPayAcquirer.viaBill)]
+    public void CallBackWithoutLinkOrAnyAcquirerIsVerifiedWithUnknownAcquirer(QuickPayAcquirer acquirer)
+    {
+        var payment = Payment(true, "new", Op(1, "authorize", "20000"));
+        var subscription = Subscription(true, "new", Op(1, "authorize", "20000"));
+        payment.Acquirer = subscription.Acquirer = null;
+        payment.Link = subscription.Link = null;
+
+        var results = new[] { Handler(acquirer).VerifyCallBackData(payment), Handler(acquirer).VerifyCallBackData(subscription) };
+
+        Assert.All(results, result => Assert.True(result.TransActionState && !result.QuickPayWillAutoCapture));
+        Assert.All(results, result => Assert.Equal(QuickPayAcquirer.Unknown, result.Acquirer));
+    }
+
+    [Theory]
+    [InlineData(QuickPayAcquirer.nets, true)]
+    [InlineData(QuickPayAcquirer.viaBill, false)]
+    public void PendingCallBackIsAuthorizedOnlyWhenItsLinkAutoCaptures(QuickPayAcquirer acquirer, bool subscriptionAuthorized)
+    {
+        var autoCapturedPayment = Payment(true, "pending");
+        var autoCapturedSubscription = Subscription(true, "pending");
+        autoCapturedPayment.Link.Auto_capture = autoCapturedSubscription.Link.Auto_capture = true;
+
+        Assert.False(Handler(acquirer).VerifyCallBackData(Payment(true, "pending", Op(1, "session", "20000"))).TransActionState);
+        Assert.False(Handler(acquirer).VerifyCallBackData(Subscription(true, "pending", Op(1, "session", "20000"))).TransActionState);
+        Assert.Equal("Authorize QuickPay Transaction Status: Code  - Description ", Handler(acquirer).VerifyCallBackData(autoCapturedPayment).VerifyMessage);
+        Assert.True(Handler(acquirer).VerifyCallBackData(autoCapturedPayment).TransActionState);
+        Assert.Equal(subscriptionAuthorized, Handler(acquirer).VerifyCallBackData(autoCapturedSubscription).TransActionState);
     }
 
     [Theory]
