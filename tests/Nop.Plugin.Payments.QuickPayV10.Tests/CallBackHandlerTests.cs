@@ -124,11 +124,12 @@ public class CallBackHandlerTests
         var autoCapturedPayment = Payment(true, "pending");
         var autoCapturedSubscription = Subscription(true, "pending");
         autoCapturedPayment.Link.Auto_capture = autoCapturedSubscription.Link.Auto_capture = true;
+        var autoCaptured = Handler(acquirer).VerifyCallBackData(autoCapturedPayment);
 
         Assert.False(Handler(acquirer).VerifyCallBackData(Payment(true, "pending", Op(1, "session", "20000"))).TransActionState);
         Assert.False(Handler(acquirer).VerifyCallBackData(Subscription(true, "pending", Op(1, "session", "20000"))).TransActionState);
-        Assert.Equal("Authorize QuickPay Transaction Status: Code  - Description ", Handler(acquirer).VerifyCallBackData(autoCapturedPayment).VerifyMessage);
-        Assert.True(Handler(acquirer).VerifyCallBackData(autoCapturedPayment).TransActionState);
+        Assert.Equal("Authorize QuickPay Transaction Status: Code  - Description ", autoCaptured.VerifyMessage);
+        Assert.True(autoCaptured.TransActionState);
         Assert.Equal(subscriptionAuthorized, Handler(acquirer).VerifyCallBackData(autoCapturedSubscription).TransActionState);
     }
 
