@@ -46,7 +46,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
 
             // Acquirer comes from the payment itself, falls back to the newest authorize
             // operation, and is null when neither has one.
-            string acquirer = model.Acquirer != null ? model.Acquirer : qpPaymentOpAuthorize != null ? (qpPaymentOpAuthorize.Acquirer != null ? qpPaymentOpAuthorize.Acquirer : null) : null;
+            string acquirer = model.Acquirer ?? qpPaymentOpAuthorize?.Acquirer;
 
             if (model.Accepted == true)
             {
@@ -151,7 +151,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
             // The acquirer string is lowercased before ToEnum maps it to QuickPayAcquirer.
             // LastestOperation is the highest-Id operation of any type, or null without
             // Operations. Auto capture counts as false when the link does not set it.
-            var qpVerify = new QPVerifyResult()
+            return new QPVerifyResult()
             {
                 TransActionState = isTransActionSucces,
                 TransActionPending = isTransActionPending,
@@ -162,8 +162,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                 QuickPayWillAutoCapture = model.Link?.Auto_capture ?? false,
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
-            
-            return qpVerify;
         }
 
         /// <summary>
@@ -184,7 +182,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
             var qpSession = model.Operations != null ? model.Operations.OrderByDescending(o => o.Id).FirstOrDefault(o => o.Type == "session") : null;
             var qpPaymentOpAuthorize = model.Operations != null ? model.Operations.OrderByDescending(o => o.Id).FirstOrDefault(o => o.Type == "authorize") : null;
 
-            string acquirer = model.Acquirer != null ? model.Acquirer : qpPaymentOpAuthorize != null ? (qpPaymentOpAuthorize.Acquirer != null ? qpPaymentOpAuthorize.Acquirer : null) : null;
+            string acquirer = model.Acquirer ?? qpPaymentOpAuthorize?.Acquirer;
 
 			if (model.Accepted == true)
             {
@@ -257,7 +255,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                     resultMessage = "QuickPay Operations missing and the transaction is not accepted";
                 }
             }
-            var qpVerify = new QPVerifyResult()
+            return new QPVerifyResult()
             {
                 TransActionState = isTransActionSucces,
                 TransActionPending = isTransActionPending,
@@ -268,7 +266,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Infrastucture
                 QuickPayWillAutoCapture = model.Link?.Auto_capture ?? false,
                 LastestOperation = model.Operations?.OrderByDescending(o => o.Id).FirstOrDefault()
             };
-	        return qpVerify;
 	    }
     }
 }
