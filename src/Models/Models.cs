@@ -412,7 +412,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Models
                 // Fee is held as an integer in hundredths. A Fee of 250 yields 2.50M, while a
                 // null, zero or negative Fee yields zero.
                 if (Fee.HasValue && Fee.Value > 0)
-                    return (decimal)Fee.Value / 100M;
+                    return Fee.Value / 100M;
 
                 return decimal.Zero;
             }

@@ -50,11 +50,9 @@ namespace Nop.Plugin.Payments.QuickPayV10.Services
             {
                 // Uses the overridden GetRestrictedCountryIdsAsync, so the gateway's restrictions
                 // are applied before it is split into per-method options.
-                var localMethods = methods
+                methods = await methods
                     .WhereAwait(async method => !(await GetRestrictedCountryIdsAsync(method)).Contains(countryId))
                     .ToListAsync();
-
-                methods = await localMethods;
             }
 
             // Splitting runs after the country filter, so clones inherit the gateway's pass or
@@ -80,8 +78,6 @@ namespace Nop.Plugin.Payments.QuickPayV10.Services
             if (_plugins.ContainsKey(key))
                 return _plugins[key].FirstOrDefault();
             
-            //ExtendedPaymentMethods
-            var systemNameExt = QuickPayDefaults.SystemName;
             //load from cache
             IPaymentMethod? implementation = null;
             // The lookup matches names case-insensitively, but the check below that decides
@@ -98,7 +94,7 @@ namespace Nop.Plugin.Payments.QuickPayV10.Services
             if (implementation is null)
             {
                 //or try to get any installed plugin by system name
-                var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPaymentMethod>(systemNameExt, LoadPluginsMode.InstalledOnly,
+                var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPaymentMethod>(QuickPayDefaults.SystemName, LoadPluginsMode.InstalledOnly,
                     customer, storeId);
 
                 //get the found plugin instance
